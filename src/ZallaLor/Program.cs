@@ -115,7 +115,7 @@ internal static class Program
                         quorum = new { status = "ONLINE", online = 4, active = 4, threshold = 3 },
                         supply = new { emitted_nanos = 2_130_000_000_000UL, burned_nanos = 12_000_000UL, circulating_nanos = 2_129_988_000_000UL, work_pool_nanos = 1_278_000_000_000UL },
                         active_validators = 28,
-                        witness_count_24h = 17
+                        witness_count_24h = 28
                     });
                     return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") };
                 }
@@ -175,7 +175,7 @@ internal static class Program
                     string body = JsonSerializer.Serialize(new
                     {
                         job_id = "job-v2-001",
-                        intent = "sort-int64",
+                        skill = "sort-int64",
                         bond_state = "bonded",
                         settle_state = isFault ? "refunded" : "settled",
                         steps = new[] {

@@ -99,7 +99,7 @@ internal sealed class WalletApi
         if (resp.Content.Headers.ContentLength is > 0 and var cl && cl > maxBytes)
             throw new InvalidOperationException("Server response exceeded safety limit.");
 
-        await using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         using var ms = new MemoryStream();
         var buf = new byte[16 * 1024];
         int r;
@@ -432,7 +432,7 @@ internal sealed class WalletApi
                         // Bonded amount and validator status are not part of the replay and still
                         // come from the relay summary.
                         return new SyncV2Result(
-                            VerifiedChain: verified.ChainId,
+                            ChainId: verified.ChainId,
                             Height: verified.Height,
                             TipHash: verified.TipHash,
                             Address: verified.Address,
@@ -440,13 +440,13 @@ internal sealed class WalletApi
                             Nonce: verified.Nonce,
                             BondedNanos: addrSummary.BondedNanos,
                             ValidatorStatus: addrSummary.ValidatorStatus,
-                            BurnedNanos: verified.TotalBurnedNanos,
-                            RecentTxs: histV2,
-                            VerifiedFromSnapshot: true,
+                            TotalBurnedNanos: verified.TotalBurnedNanos,
+                            History: histV2,
+                            CryptographicallyReplayed: true,
                             GenesisPath: genesisPath,
                             SnapshotSha256: actualSha,
                             SnapshotBytes: sBytes.Length,
-                            SyncMs: sw.ElapsedMilliseconds);
+                            VerifyMs: sw.ElapsedMilliseconds);
                     }
                 }
             }
@@ -455,7 +455,7 @@ internal sealed class WalletApi
         {
             // Every other failure in the snapshot block, including a body over the declared size
             // or a failed replay, goes to the catch below and yields the relay-reported result
-            // with VerifiedFromSnapshot false.
+            // with CryptographicallyReplayed false.
             throw; // hostile tampering signal must surface
         }
         catch { /* snapshot unavailable — trusted status only */ }
@@ -464,7 +464,7 @@ internal sealed class WalletApi
         // Values as reported by the relay. SnapshotSha256 is the manifest's value and was checked
         // only if the snapshot was downloaded.
         return new SyncV2Result(
-            VerifiedChain: status.ChainId,
+            ChainId: status.ChainId,
             Height: status.Height,
             TipHash: status.TipHash,
             Address: addrSummary.Address,
@@ -472,13 +472,13 @@ internal sealed class WalletApi
             Nonce: addrSummary.Nonce,
             BondedNanos: addrSummary.BondedNanos,
             ValidatorStatus: addrSummary.ValidatorStatus,
-            BurnedNanos: status.Supply.BurnedNanos,
-            RecentTxs: addrSummary.RecentTxs,
-            VerifiedFromSnapshot: false,
+            TotalBurnedNanos: status.Supply.BurnedNanos,
+            History: addrSummary.RecentTxs,
+            CryptographicallyReplayed: false,
             GenesisPath: genesisPath,
             SnapshotSha256: snapSha,
             SnapshotBytes: snapBytes,
-            SyncMs: sw.ElapsedMilliseconds);
+            VerifyMs: sw.ElapsedMilliseconds);
     }
 
     /// <summary>AUTH WRITE: POST /v2/tx/submit, response <c>{txid, accepted, mempool_size}</c>.</summary>

@@ -4,7 +4,7 @@ namespace ZallaLor;
 
 internal sealed class WalletConfig
 {
-    public const string DefaultRelayUrl = "https://relay.coin-network.example";
+    public const string DefaultRelayUrl = "https://relay.example";
     public const string DefaultExplorerUrl = "https://explorer.coin-network.example";
 
     public string RelayUrl { get; set; } = DefaultRelayUrl;

@@ -67,7 +67,7 @@ internal static class WindowsDpapiVault
         try
         {
             if (!CryptProtectData(ref inBlob, "ELVARO Testnet Wallet Unlock", ref entBlob,
-                    nint.Zero, nint.Zero, CryptProtectUiForbidden, out outBlob))
+                    IntPtr.Zero, IntPtr.Zero, CryptProtectUiForbidden, out outBlob))
             {
                 throw new CryptographicException(
                     $"Windows DPAPI protect failed (Win32 error {Marshal.GetLastWin32Error()}).");
@@ -85,7 +85,7 @@ internal static class WindowsDpapiVault
             Marshal.FreeHGlobal(entBlob.pbData);
             // DPAPI allocates the output buffer itself, so it is released with LocalFree and not
             // FreeHGlobal.
-            if (outBlob.pbData != nint.Zero) LocalFree(outBlob.pbData);
+            if (outBlob.pbData != IntPtr.Zero) LocalFree(outBlob.pbData);
         }
     }
 
@@ -100,8 +100,8 @@ internal static class WindowsDpapiVault
         var outBlob = new DataBlob();
         try
         {
-            if (!CryptUnprotectData(ref inBlob, nint.Zero, ref entBlob,
-                    nint.Zero, nint.Zero, CryptProtectUiForbidden, out outBlob))
+            if (!CryptUnprotectData(ref inBlob, IntPtr.Zero, ref entBlob,
+                    IntPtr.Zero, IntPtr.Zero, CryptProtectUiForbidden, out outBlob))
             {
                 throw new CryptographicException(
                     $"Windows DPAPI unprotect failed (Win32 error {Marshal.GetLastWin32Error()}).");
@@ -123,7 +123,7 @@ internal static class WindowsDpapiVault
         {
             Marshal.FreeHGlobal(inBlob.pbData);
             Marshal.FreeHGlobal(entBlob.pbData);
-            if (outBlob.pbData != nint.Zero) LocalFree(outBlob.pbData);
+            if (outBlob.pbData != IntPtr.Zero) LocalFree(outBlob.pbData);
         }
     }
 }
