@@ -292,6 +292,22 @@ internal sealed class WalletForm : Form
                 return;
             }
 
+            // Lower-cases the name and keeps only letters, digits, '-', '.' and '_', so path
+            // separators cannot reach the file name. Example: "Robin Main!" becomes
+            // "robinmain". Names that map to the same result, such as "Main" and "main", share
+            // one keystore.
+            string safeUser = new string(user.ToLowerInvariant().Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '.' || c == '_').ToArray());
+            // A name made only of dropped characters falls back to the "main" profile.
+            if (string.IsNullOrEmpty(safeUser))
+            {
+                safeUser = "main";
+            }
+
+            string ksPath = Path.Combine(vault.VaultDirectory, safeUser + ".keystore.json");
+
+            // A blank passphrase uses the unlock remembered for this profile, when there is one.
+            if (string.IsNullOrEmpty(pass)) pass = vault.TryLoadWindowsUnlock(ksPath) ?? "";
+
             if (string.IsNullOrEmpty(pass))
             {
                 msgLabel.ForeColor = ElvaroBrand.DangerRed;
@@ -318,18 +334,6 @@ internal sealed class WalletForm : Form
                 }
 
                 Directory.CreateDirectory(vault.VaultDirectory);
-                // Lower-cases the name and keeps only letters, digits, '-', '.' and '_', so path
-                // separators cannot reach the file name. Example: "Robin Main!" becomes
-                // "robinmain". Names that map to the same result, such as "Main" and "main", share
-                // one keystore.
-                string safeUser = new string(user.ToLowerInvariant().Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '.' || c == '_').ToArray());
-                // A name made only of dropped characters falls back to the "main" profile.
-                if (string.IsNullOrEmpty(safeUser))
-                {
-                    safeUser = "main";
-                }
-
-                string ksPath = Path.Combine(vault.VaultDirectory, safeUser + ".keystore.json");
                 string effectivePass = pass.Length >= 8 ? pass : pass + "-elvaro-testnet";
 
                 string addr;
@@ -361,6 +365,10 @@ internal sealed class WalletForm : Form
                 if (rememberBox.Checked)
                 {
                     vault.SaveWindowsUnlock(ksPath, effectivePass);
+                }
+                else
+                {
+                    vault.ForgetWindowsUnlock(ksPath);
                 }
 
                 // Settings are saved only once the keystore has opened. A failed attempt leaves
