@@ -28,6 +28,14 @@ internal static class Ui
         return form;
     }
 
+    /// <summary>A private field of the form, such as "balanceLabel".</summary>
+    public static T Field<T>(WalletForm form, string name) =>
+        (T)typeof(WalletForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+
+    /// <summary>The text of a control field, or "" before the control exists.</summary>
+    public static string Text(WalletForm form, string name) =>
+        ((Control?)typeof(WalletForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form))?.Text ?? "";
+
     public static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
