@@ -248,8 +248,15 @@ internal sealed class Chain
                 AccountOf(tx.To).History.Add(new HistoryItem(height, tx.Kind, "in", tx.Txid, tx.From, tx.AmountNanos, 0));
                 break;
         }
-        from.History.Add(new HistoryItem(height, tx.Kind, "out", tx.Txid, tx.Kind.StartsWith("validator_", StringComparison.Ordinal) ? tx.ValidatorId : tx.To, tx.Kind == "validator_bond" || !tx.Kind.StartsWith("validator_", StringComparison.Ordinal) ? tx.AmountNanos : 0, tx.FeeNanos));
+        from.History.Add(new HistoryItem(height, tx.Kind, "out", tx.Txid, tx.Kind.StartsWith("validator_", StringComparison.Ordinal) ? tx.ValidatorId : tx.To, cost - tx.FeeNanos, tx.FeeNanos));
     }
+
+    /// <summary>What sign-req signs and the relay checks the X-ELVARO-* headers against.</summary>
+    public static string RequestMessage(string method, string path, string timestamp, string bodySha256) =>
+        string.Join("|", "ELVARO-REQ-V1", method, path, timestamp, bodySha256);
+
+    /// <summary>What sign-job signs: the job id and its output, e.g. "starter-0001" and "-3,1,7".</summary>
+    public static string JobMessage(string jobId, string output) => string.Join("|", "ELVARO-JOB-V1", jobId, output);
 
     public static string Sha256Hex(byte[] data)
     {

@@ -95,7 +95,7 @@ internal static class Program
                 string method = o.Get("method"), path = o.Get("path"), timestamp = o.Get("timestamp"), bodySha = o.Get("body-sha256");
                 o.CheckAllUsed();
                 var key = ks.Open(ReadPassphrase());
-                return new { pubkey = ks.Address, timestamp, signature = Chain.Sign(key, RequestMessage(method, path, timestamp, bodySha)) };
+                return new { pubkey = ks.Address, timestamp, signature = Chain.Sign(key, Chain.RequestMessage(method, path, timestamp, bodySha)) };
             }
             case "sign-job":
             {
@@ -103,7 +103,7 @@ internal static class Program
                 string jobId = o.Get("job-id"), output = o.Get("output");
                 o.CheckAllUsed();
                 var key = ks.Open(ReadPassphrase());
-                return new { solver_address = ks.Address, job_id = jobId, signature = Chain.Sign(key, JobMessage(jobId, output)) };
+                return new { solver_address = ks.Address, job_id = jobId, signature = Chain.Sign(key, Chain.JobMessage(jobId, output)) };
             }
             case "sign-tx":
                 return SignTx(o);
@@ -113,13 +113,6 @@ internal static class Program
                 throw new ArgumentException(Usage);
         }
     }
-
-    /// <summary>What sign-req signs; the relay stand-in checks the X-ELVARO-* headers against
-    /// the same text.</summary>
-    internal static string RequestMessage(string method, string path, string timestamp, string bodySha256) =>
-        string.Join("|", "ELVARO-REQ-V1", method, path, timestamp, bodySha256);
-
-    internal static string JobMessage(string jobId, string output) => string.Join("|", "ELVARO-JOB-V1", jobId, output);
 
     private static object SignTx(Options o)
     {

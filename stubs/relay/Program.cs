@@ -120,10 +120,11 @@ internal sealed class Relay
         if (method == "GET" && path == "/v2/public/snapshot/latest") return SnapshotManifest(req.Url!.GetLeftPart(UriPartial.Authority));
         if (method == "GET" && path == $"/v2/public/snapshot/{Chain.Height}.json")
         {
-            var bytes = (byte[])Snapshot().Clone();
+            if (!corruptSnapshot) return Snapshot();
             // Fault injection for the wallet's tamper check: the served bytes no longer match the
             // manifest's hash.
-            if (corruptSnapshot) bytes[bytes.Length / 2] ^= 0x01;
+            var bytes = (byte[])Snapshot().Clone();
+            bytes[bytes.Length / 2] ^= 0x01;
             return bytes;
         }
         if (method == "POST" && path == "/v2/tx/submit") return SubmitTx(body);
@@ -287,7 +288,7 @@ internal sealed class Relay
         if (!long.TryParse(ts, NumberStyles.None, CultureInfo.InvariantCulture, out var ms) ||
             Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - ms) > 300_000)
             throw new RelayError(401, "Request timestamp is outside the 5 minute window.");
-        var message = string.Join("|", "ELVARO-REQ-V1", req.HttpMethod, req.Url!.AbsolutePath, ts, Chain.Sha256Hex(Encoding.UTF8.GetBytes(body)));
+        var message = Chain.RequestMessage(req.HttpMethod, req.Url!.AbsolutePath, ts, Chain.Sha256Hex(Encoding.UTF8.GetBytes(body)));
         if (!Chain.Verify(pub, message, sig)) throw new RelayError(401, "Invalid request signature.");
         if (named.Length > 0 && named != pub) throw new RelayError(403, "The request is signed by another address.");
         return pub;
@@ -329,7 +330,7 @@ internal sealed class Relay
         var witness = root.GetProperty("witness_signature").GetString() ?? "";
         if (!output.SequenceEqual(input.OrderBy(x => x))) throw new RelayError(400, "Output is not the job's input sorted.");
         var canonical = string.Join(",", output.Select(x => x.ToString(CultureInfo.InvariantCulture)));
-        if (!Chain.Verify(solver, string.Join("|", "ELVARO-JOB-V1", jobId, canonical), witness)) throw new RelayError(400, "Invalid witness signature.");
+        if (!Chain.Verify(solver, Chain.JobMessage(jobId, canonical), witness)) throw new RelayError(400, "Invalid witness signature.");
         starterSolved.TryGetValue(solver, out var solved);
         if (solved >= StarterCap) throw new RelayError(429, $"Starter cap reached ({StarterCap}/{StarterCap}) for this address.");
         var tx = TreasuryTx("job_reward", solver, StarterRewardNanos);

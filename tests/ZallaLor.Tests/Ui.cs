@@ -33,8 +33,7 @@ internal static class Ui
         (T)typeof(WalletForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
 
     /// <summary>The text of a control field, or "" before the control exists.</summary>
-    public static string Text(WalletForm form, string name) =>
-        ((Control?)typeof(WalletForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form))?.Text ?? "";
+    public static string Text(WalletForm form, string name) => Field<Control?>(form, name)?.Text ?? "";
 
     public static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
