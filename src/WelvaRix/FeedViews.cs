@@ -301,6 +301,7 @@ internal sealed class ModernFeedView : ListBox
 
     private readonly List<FeedRow> rows = [];
     private int hoverIndex = -1;
+    private bool paintRaised;
 
     public ModernFeedView()
     {
@@ -383,8 +384,23 @@ internal sealed class ModernFeedView : ListBox
         base.OnMouseLeave(e);
     }
 
+    protected override void WndProc(ref Message m)
+    {
+        paintRaised = false;
+        base.WndProc(ref m);
+        // A natively painted list box (no UserPaint) does not raise OnPaint for WM_PAINT (0x000F),
+        // so OnPaint is called here once the list has painted. Where the base raised it already,
+        // as Mono does, it is not drawn twice.
+        if (m.Msg == 0x000F && !paintRaised)
+        {
+            using var g = CreateGraphics();
+            OnPaint(new PaintEventArgs(g, ClientRectangle));
+        }
+    }
+
     protected override void OnPaint(PaintEventArgs e)
     {
+        paintRaised = true;
         base.OnPaint(e);
         // With no rows, EmptyText is drawn centred instead.
         if (rows.Count == 0)

@@ -115,7 +115,7 @@ internal static class Program
                         quorum = new { status = "ONLINE", online = 4, active = 4, threshold = 3 },
                         supply = new { emitted_nanos = 2_130_000_000_000UL, burned_nanos = 12_000_000UL, circulating_nanos = 2_129_988_000_000UL, work_pool_nanos = 1_278_000_000_000UL },
                         active_validators = 28,
-                        witness_count_24h = 28
+                        witness_count_24h = 17
                     });
                     return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") };
                 }
@@ -214,7 +214,7 @@ internal static class Program
             // Test FetchStatusV2Async
             var v2stat = api.FetchStatusV2Async().GetAwaiter().GetResult();
             Assert(v2stat.ChainId == "elvaro-testnet-2" && v2stat.Height == 142 && v2stat.Epoch == 2 &&
-                   v2stat.Quorum.Online == 4 && v2stat.Quorum.Threshold == 3 && v2stat.WitnessCount24h == 28);
+                   v2stat.Quorum.Online == 4 && v2stat.Quorum.Threshold == 3 && v2stat.WitnessCount24h == 17);
 
             // Test FetchAddressV2Async
             var v2addr = api.FetchAddressV2Async(addr).GetAwaiter().GetResult();

@@ -150,7 +150,9 @@ internal sealed class WalletForm : Form
         // Stopping the timer keeps ticks from refreshing or running auto-work while the wallet is
         // locked.
         refreshTimer.Stop();
+        var oldViews = rootPanel.Controls.Cast<Control>().ToArray();
         rootPanel.Controls.Clear();
+        foreach (var old in oldViews) old.Dispose();
 
         var card = new GlassCard
         {
@@ -408,7 +410,8 @@ internal sealed class WalletForm : Form
             {
                 // Suppressing the key press keeps Enter from reaching the text box as input.
                 e.SuppressKeyPress = true;
-                await DoLoginAsync();
+                // A login in flight has disabled the button, so a second Enter starts no other.
+                if (loginBtn.Enabled) await DoLoginAsync();
             }
         };
 
@@ -417,12 +420,17 @@ internal sealed class WalletForm : Form
         // and a 470 px card, x is 16 instead of −35.
         void CenterCard() => card.Location = new Point(Math.Max(16, (rootPanel.ClientSize.Width - card.Width) / 2), Math.Max(16, (rootPanel.ClientSize.Height - card.Height) / 2));
         CenterCard();
-        rootPanel.Resize += (_, _) => { if (!card.IsDisposed) CenterCard(); };
+        EventHandler centerOnResize = (_, _) => { if (!card.IsDisposed) CenterCard(); };
+        rootPanel.Resize += centerOnResize;
+        // The handler goes with the card, so locking and unlocking does not pile them up.
+        card.Disposed += (_, _) => rootPanel.Resize -= centerOnResize;
     }
 
     private void ShowWalletView()
     {
+        var oldViews = rootPanel.Controls.Cast<Control>().ToArray();
         rootPanel.Controls.Clear();
+        foreach (var old in oldViews) old.Dispose();
         // Session counters start again from zero each time a wallet is opened.
         localVerifications = 0;
         tasksSolvedSession = 0;
@@ -1224,7 +1232,9 @@ internal sealed class WalletForm : Form
                                  + $"Burned (80% slash): {WalletApi.FormatNanos(rcpt.BurnedNanos)} ELVARO   ·   Invariant: {nanoEq}";
 
             // Render Explorer Links
-            chatLinksFlow!.Controls.Clear();
+            var oldLinks = chatLinksFlow!.Controls.Cast<Control>().ToArray();
+            chatLinksFlow.Controls.Clear();
+            foreach (var old in oldLinks) old.Dispose();
             if (res.ExplorerTxUrls.Length == 0)
             {
                 chatLinksFlow.Controls.Add(new Label { Text = "No on-chain tx links returned.", Font = ElvaroBrand.UiFont(8.0f), ForeColor = ElvaroBrand.Gunmetal, AutoSize = true, Margin = new Padding(0, 6, 0, 0), BackColor = Color.Transparent });
