@@ -389,9 +389,9 @@ internal sealed class ModernFeedView : ListBox
         paintRaised = false;
         base.WndProc(ref m);
         // A natively painted list box (no UserPaint) does not raise OnPaint for WM_PAINT (0x000F),
-        // so OnPaint is called here once the list has painted. Where the base raised it already,
-        // as Mono does, it is not drawn twice.
-        if (m.Msg == 0x000F && !paintRaised)
+        // so with no rows OnPaint is called here, once the list has painted, for the empty text.
+        // Where the base raised it already, as Mono does, it is not drawn twice.
+        if (m.Msg == 0x000F && !paintRaised && rows.Count == 0)
         {
             using var g = CreateGraphics();
             OnPaint(new PaintEventArgs(g, ClientRectangle));

@@ -150,9 +150,7 @@ internal sealed class WalletForm : Form
         // Stopping the timer keeps ticks from refreshing or running auto-work while the wallet is
         // locked.
         refreshTimer.Stop();
-        var oldViews = rootPanel.Controls.Cast<Control>().ToArray();
-        rootPanel.Controls.Clear();
-        foreach (var old in oldViews) old.Dispose();
+        ClearAndDispose(rootPanel.Controls);
 
         var card = new GlassCard
         {
@@ -426,11 +424,18 @@ internal sealed class WalletForm : Form
         card.Disposed += (_, _) => rootPanel.Resize -= centerOnResize;
     }
 
+    /// <summary>Empties a control collection and disposes the controls it held, so their handles
+    /// and handlers go with them.</summary>
+    private static void ClearAndDispose(Control.ControlCollection controls)
+    {
+        var old = controls.Cast<Control>().ToArray();
+        controls.Clear();
+        foreach (var c in old) c.Dispose();
+    }
+
     private void ShowWalletView()
     {
-        var oldViews = rootPanel.Controls.Cast<Control>().ToArray();
-        rootPanel.Controls.Clear();
-        foreach (var old in oldViews) old.Dispose();
+        ClearAndDispose(rootPanel.Controls);
         // Session counters start again from zero each time a wallet is opened.
         localVerifications = 0;
         tasksSolvedSession = 0;
@@ -1232,9 +1237,7 @@ internal sealed class WalletForm : Form
                                  + $"Burned (80% slash): {WalletApi.FormatNanos(rcpt.BurnedNanos)} ELVARO   ·   Invariant: {nanoEq}";
 
             // Render Explorer Links
-            var oldLinks = chatLinksFlow!.Controls.Cast<Control>().ToArray();
-            chatLinksFlow.Controls.Clear();
-            foreach (var old in oldLinks) old.Dispose();
+            ClearAndDispose(chatLinksFlow!.Controls);
             if (res.ExplorerTxUrls.Length == 0)
             {
                 chatLinksFlow.Controls.Add(new Label { Text = "No on-chain tx links returned.", Font = ElvaroBrand.UiFont(8.0f), ForeColor = ElvaroBrand.Gunmetal, AutoSize = true, Margin = new Padding(0, 6, 0, 0), BackColor = Color.Transparent });
