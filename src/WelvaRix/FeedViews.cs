@@ -345,7 +345,7 @@ internal sealed class ModernFeedView : ListBox
     }
 
     /// <summary>
-    /// Telemetry #4: insert one newly verified row at the top and enforce a cap, without
+    /// Inserts one newly verified row at the top and enforces a cap, without
     /// rebuilding (or briefly clearing) the whole rail that the operator may be reading.
     /// </summary>
     public void PrependRow(FeedRow row, int maxRows = 100)
@@ -454,7 +454,7 @@ internal sealed class ModernFeedView : ListBox
             g.DrawPath(pen, bPath);
         }
         TextRenderer.DrawText(g, r.Badge, ElvaroBrand.UiFont(7.2f, true),
-            System.Drawing.Rectangle.Round(badge), r.BadgeColor,
+            Rectangle.Round(badge), r.BadgeColor,
             TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
 
         // Right column.

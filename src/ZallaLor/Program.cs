@@ -23,8 +23,8 @@ internal static class Program
         if (args.Length >= 2 && args[0] == "--check")
         {
             // The third argument is optional and becomes an empty string when absent.
-            string elvaro = args.Length >= 3 ? args[2] : "";
-            return RunSelfCheck(args[1], elvaro);
+            string elvaroLayer1Exe = args.Length >= 3 ? args[2] : "";
+            return RunSelfCheck(args[1], elvaroLayer1Exe);
         }
         // Blocks until the main window closes. Any startup exception is shown in a dialog and ends
         // with exit code 1.

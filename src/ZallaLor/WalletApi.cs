@@ -84,7 +84,7 @@ internal sealed class WalletApi
         using var client = CreateClient();
         using var resp = await client.SendAsync(
             req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
-        if (resp.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+        if (resp.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
             var authBody = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             throw new UnauthorizedAccessException(ExtractError(authBody) ?? "Invalid credentials or session expired.");

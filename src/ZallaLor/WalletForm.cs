@@ -271,7 +271,7 @@ internal sealed class WalletForm : Form
             // An empty or slash-only URL falls back to the default relay.
             if (string.IsNullOrEmpty(url))
             {
-                url = "https://relay.example";
+                url = WalletConfig.DefaultRelayUrl;
             }
 
             string user = userBox.Text.Trim();
@@ -1082,7 +1082,7 @@ internal sealed class WalletForm : Form
             }
             else
             {
-                verifiedBadge!.UpdateState($"RELAY V2 LIVE", ElvaroBrand.CyberCyan, Color.FromArgb(110, 0, 242, 254));
+                verifiedBadge!.UpdateState("RELAY V2 LIVE", ElvaroBrand.CyberCyan, Color.FromArgb(110, 0, 242, 254));
             }
 
             // Example: VerifyMs 360 gives 100 − 20 = 80. VerifyMs 0 is clamped to 92, and anything
@@ -1212,7 +1212,7 @@ internal sealed class WalletForm : Form
             OneChatResult? res = await api.SubmitOneChatAsync(prompt, activeAddress, fault, vault, activeKeystorePath!, activePassword!);
 
             // Render Timeline Steps directly from relay responses with Ok->OK conversion
-            var aStepRows = res.Steps.Select((OneChatStep s, int idx) =>
+            var stepRows = res.Steps.Select((OneChatStep s, int idx) =>
             {
                 string st = s.Status.ToUpperInvariant();
                 // OK, DONE, PASSED, SETTLED and VALID are green. FAILED, INVALID, TIMEOUT and
@@ -1223,7 +1223,7 @@ internal sealed class WalletForm : Form
                 // 14 chars.
                 return new FeedRow($"step-{idx}", st, c, $"{idx + 1}. {s.Name}", s.Detail, s.DurationMs > 0 ? $"{s.DurationMs} ms" : res.Skill, res.JobId.Length > 14 ? res.JobId[..14] : res.JobId, c);
             });
-            chatStepsFeed!.SetRows(aStepRows);
+            chatStepsFeed!.SetRows(stepRows);
 
             // Render Verified Output
             chatOutputBox!.Text = string.IsNullOrWhiteSpace(res.VerifiedOutput) ? $"[{res.Status}] No verified output (simulated fault: {res.SimulatedFault})." : res.VerifiedOutput;
@@ -1409,10 +1409,10 @@ internal sealed class WalletForm : Form
                     tasksSolvedSession++;
                     lastAutoWorkUtc = DateTime.UtcNow;
 
-                     // Example: after the 3rd task, 40 + 42 = 82. From the 4th task on it stays at
-                     // 96.
-                     waveChart!.PushSample(92.0f, Math.Clamp(40.0f + (tasksSolvedSession * 14.0f), 40.0f, 96.0f));
-                     LogNetworkWork("FAUCET", $"Claimed +{fRes.AmountElvaro} ELVARO On-Chain Faucet", $"Tx {fRes.TxId[..Math.Min(14, fRes.TxId.Length)]}… · Next 5 ELVARO claim after {fRes.NextEligibleUtc}", $"+{fRes.AmountElvaro} ELVARO", ElvaroBrand.OnlineGreen);
+                    // Example: after the 3rd task, 40 + 42 = 82. From the 4th task on it stays at
+                    // 96.
+                    waveChart!.PushSample(92.0f, Math.Clamp(40.0f + (tasksSolvedSession * 14.0f), 40.0f, 96.0f));
+                    LogNetworkWork("FAUCET", $"Claimed +{fRes.AmountElvaro} ELVARO On-Chain Faucet", $"Tx {fRes.TxId[..Math.Min(14, fRes.TxId.Length)]}… · Next 5 ELVARO claim after {fRes.NextEligibleUtc}", $"+{fRes.AmountElvaro} ELVARO", ElvaroBrand.OnlineGreen);
                     SetStatus($"Faucet sent +{fRes.AmountElvaro} ELVARO! Confirming on-chain (~5s)...", ElvaroBrand.OnlineGreen);
                     // The 5.5 s wait lets the claim land in a block before the balance is re-read.
                     // faucetBusy stays true for the whole wait, so the button stays disabled and a
@@ -1549,11 +1549,11 @@ internal sealed class WalletForm : Form
                 return;
             }
 
-            string toA = toBox.Text.Trim().ToLowerInvariant();
-            string amtA = amtBox.Text.Trim();
+            string toAddress = toBox.Text.Trim().ToLowerInvariant();
+            string amount = amtBox.Text.Trim();
             // The recipient is lower-cased first, so pasted upper-case hex passes the 64-hex
             // check.
-            if (!WalletVault.IsValidHex(toA, 64))
+            if (!WalletVault.IsValidHex(toAddress, 64))
             {
                 msg.ForeColor = ElvaroBrand.DangerRed;
                 msg.Text = "Recipient must be 64 lowercase hex characters.";
@@ -1562,7 +1562,7 @@ internal sealed class WalletForm : Form
 
             // The amount is parsed only to reject bad input with a message. The text itself is
             // what gets passed to the send call.
-            if (!WalletVault.TryParseElvaroToNanos(amtA, out ulong nanos, out string? err))
+            if (!WalletVault.TryParseElvaroToNanos(amount, out ulong nanos, out string? err))
             {
                 msg.ForeColor = ElvaroBrand.DangerRed;
                 msg.Text = err;
@@ -1575,9 +1575,9 @@ internal sealed class WalletForm : Form
 
             try
             {
-                var res = await api.SendElvaroV2Async(vault, activeKeystorePath, activePassword, toA, amtA);
-                LogNetworkWork("TX SIGNED", $"Sent {amtA} ELVARO (+0.001 burn)", $"Broadcast ELVARO-TX-V2 · tx {res.TxId[..Math.Min(12, res.TxId.Length)]}… to {toA[..10]}…", $"-{amtA} ELVARO", ElvaroBrand.HyperViolet);
-                SetStatus($"Sent {amtA} ELVARO (tx {res.TxId[..Math.Min(10, res.TxId.Length)]}…) · mempool {res.MempoolSize}.", ElvaroBrand.OnlineGreen);
+                var res = await api.SendElvaroV2Async(vault, activeKeystorePath, activePassword, toAddress, amount);
+                LogNetworkWork("TX SIGNED", $"Sent {amount} ELVARO (+0.001 burn)", $"Broadcast ELVARO-TX-V2 · tx {res.TxId[..Math.Min(12, res.TxId.Length)]}… to {toAddress[..10]}…", $"-{amount} ELVARO", ElvaroBrand.HyperViolet);
+                SetStatus($"Sent {amount} ELVARO (tx {res.TxId[..Math.Min(10, res.TxId.Length)]}…) · mempool {res.MempoolSize}.", ElvaroBrand.OnlineGreen);
                 // The dialog closes only on success. On failure it stays open, shows the error and
                 // re-enables the button.
                 dlg.DialogResult = DialogResult.OK;

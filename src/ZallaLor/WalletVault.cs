@@ -105,7 +105,7 @@ sealed class WalletVault
         // IPEndPoint.TryParse accepts a bare address and gives it port 0, so the port check is
         // what rejects input with no port. Host names fail to parse, so only numeric addresses
         // pass.
-        if (!IPEndPoint.TryParse(endpoint.Trim(), out var ep) || ep.Port is < 1 or > 65535)
+        if (!IPEndPoint.TryParse(endpoint.Trim(), out var ep) || ep.Port is < 1 or > IPEndPoint.MaxPort)
         {
             error = "Endpoint must be a valid numeric IPv4 or [IPv6]:port (e.g. 203.0.113.10:4210).";
             return false;
@@ -127,12 +127,12 @@ sealed class WalletVault
         }
         // AllowDecimalPoint alone rejects signs, thousands separators and exponents. Zero is
         // rejected as well.
-        if (!decimal.TryParse(elvaroText.Trim(), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var richest) || richest <= 0m)
+        if (!decimal.TryParse(elvaroText.Trim(), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var amount) || amount <= 0m)
         {
             error = "Enter a valid positive ELVARO amount.";
             return false;
         }
-        var nanoscale = richest * 1_000_000_000m;
+        var nanoscale = amount * 1_000_000_000m;
         // For example, "1.5" gives 1,500,000,000 nanos. "0.0000000001" gives 0.1 nanos, which is
         // not whole, so it is rejected. The upper bound keeps the cast below from overflowing.
         if (nanoscale != decimal.Truncate(nanoscale) || nanoscale > ulong.MaxValue)
@@ -156,7 +156,7 @@ sealed class WalletVault
             throw new ArgumentException(parseError);
         // 10 ELVARO equals 10,000,000,000 nanoELVARO, at 1,000,000,000 nanos per ELVARO.
         if (bondNanos < MinValidatorBondNanos)
-            throw new ArgumentException($"Minimum validator bond on elvaro-testnet-2 is 10 ELVARO (10,000,000,000 nanoELVARO).");
+            throw new ArgumentException("Minimum validator bond on elvaro-testnet-2 is 10 ELVARO (10,000,000,000 nanoELVARO).");
         if (!IsValidHex(req.OwnershipSignature.Trim().ToLowerInvariant(), 128))
             throw new ArgumentException("Ownership signature must be a 128-character lowercase hex Ed25519 signature proving validator key custody.");
     }

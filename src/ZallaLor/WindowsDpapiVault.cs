@@ -111,8 +111,7 @@ internal static class WindowsDpapiVault
             try
             {
                 Marshal.Copy(outBlob.pbData, plainBytes, 0, outBlob.cbData);
-                var value = Encoding.UTF8.GetString(plainBytes);
-                return value;
+                return Encoding.UTF8.GetString(plainBytes);
             }
             finally
             {
